@@ -71,9 +71,10 @@ namespace SlyLanzador
         private static Action<string> Apunta(string carpeta)
         {
             string ruta = Path.Combine(carpeta, "lanzador.log");
+            object cerrojo = new object();     // los hilos del motor escriben a la vez
             return delegate(string s)
             {
-                lock (ruta)
+                lock (cerrojo)
                 {
                     try { File.AppendAllText(ruta, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + s + Environment.NewLine); }
                     catch { }
