@@ -38,6 +38,7 @@ namespace SlyTrozos
             {
                 string rel = ruta.Substring(juego.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
                 string sha = Sha(ruta);
+                long tam = new FileInfo(ruta).Length;
                 long tamgz;
                 using (FileStream fs = File.OpenRead(ruta))
                 {
@@ -45,9 +46,11 @@ namespace SlyTrozos
                 }
 
                 // Los trozos se guardan mientras se corta, con los mismos cortes que hara el lanzador.
+                // Un trozo que es el fichero entero ya esta en pc/archivos y no lleva lista.
                 StringBuilder lista = new StringBuilder();
                 List<Trozo> trozos = Cortador.Corta(ruta, delegate(Trozo t, byte[] buf, int ini)
                 {
+                    if (t.tam == tam) return;
                     long gz = Comprime(new MemoryStream(buf, ini, t.tam), Path.Combine(pc, "trozos", t.sha + ".gz"));
                     lista.Append(t.sha + " " + t.tam + " " + gz + "\n");
                 });
@@ -58,7 +61,7 @@ namespace SlyTrozos
 
                 Dictionary<string, object> f = new Dictionary<string, object>();
                 f["ruta"] = rel;
-                f["tam"] = new FileInfo(ruta).Length;
+                f["tam"] = tam;
                 f["sha256"] = sha;
                 f["tamgz"] = tamgz;
                 f["lista"] = trozos.Count > 1 ? 1 : 0;
