@@ -29,11 +29,12 @@ namespace SlyLanzador
                 return 0;
             }
             // Si ya está instalado, el acceso directo apunta aquí; lanza desde su sitio.
-            if (!Instalador.Instalado(Carpeta) && Array.IndexOf(args, "--instalar") < 0)
+            if (!Instalador.Instalado(Carpeta) && Array.IndexOf(args, "--instalar") < 0 &&
+                !(args.Length >= 3 && args[0] == "--consola"))
             {
                 // When this copy is not the installed one but an installation exists in the
                 // default folder, hand off to that executable instead of opening a second launcher
-                // here.
+                // here. Console mode is never handed off: it updates the folder it was given.
                 string enInstal = Path.Combine(Instalador.CarpetaPorDefecto, "SlyKingdom.exe");
                 if (File.Exists(enInstal) && Instalador.Instalado(Instalador.CarpetaPorDefecto))
                 {

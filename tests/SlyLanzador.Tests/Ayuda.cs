@@ -41,22 +41,22 @@ namespace SlyLanzador.Tests
         }
 
         /// <summary>
-        /// Arranca un .exe con mono. Sus datos de usuario van a una carpeta propia, para que
-        /// una instalación de esta máquina no se lleve el arranque.
+        /// Arranca un .exe con mono. Sus datos de usuario van a una carpeta propia (nueva, o
+        /// <paramref name="datos"/>), para que una instalación de esta máquina no se lleve el arranque.
         /// </summary>
-        public static Process Arranca(string exe, string args)
+        public static Process Arranca(string exe, string args, string datos = null)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + args);
             psi.UseShellExecute = false;
             psi.RedirectStandardOutput = true;
             psi.WorkingDirectory = Path.GetDirectoryName(exe);
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = Temporal();
+            psi.EnvironmentVariables["XDG_DATA_HOME"] = datos ?? Temporal();
             return Process.Start(psi);
         }
 
-        public static int Corre(string exe, string args, out string salida)
+        public static int Corre(string exe, string args, out string salida, string datos = null)
         {
-            using (Process p = Arranca(exe, args))
+            using (Process p = Arranca(exe, args, datos))
             {
                 salida = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();

@@ -17,9 +17,14 @@ namespace SlyLanzador.Tests
         {
             string juego = Ayuda.Juego(600000), pub = Ayuda.Temporal(), dest = Ayuda.Temporal();
             Ayuda.Publica(juego, pub, 1);
+            // hay una instalación en la carpeta de siempre (un .exe que sale solo): la consola no se la pasa
+            string datos = Ayuda.Temporal(), instalada = Path.Combine(datos, "Programs", Instalador.Nombre);
+            Directory.CreateDirectory(instalada);
+            File.Copy(Path.Combine(Ayuda.Bin, "crear_paquete.exe"), Path.Combine(instalada, Instalador.Exe));
+            File.WriteAllText(Path.Combine(instalada, Instalador.Marca), "");
 
             string salida;
-            int rc = Ayuda.Corre(Ayuda.Lanzador, "--consola \"" + pub + "\" \"" + dest + "\"", out salida);
+            int rc = Ayuda.Corre(Ayuda.Lanzador, "--consola \"" + pub + "\" \"" + dest + "\"", out salida, datos);
 
             Assert.Equal(0, rc);
             Assert.Contains("ESTADO Listo", salida);
