@@ -559,18 +559,22 @@ namespace SlyLanzador
                     BajaA("pc/archivos/" + f.sha256 + ".gz", raw, true, f);
                     string tmp = Path.Combine(dDesc, f.sha256 + ".tmp");
                     string sha;
-                    using (FileStream raw_ = File.OpenRead(raw))
-                    using (GZipStream gz = new GZipStream(raw_, CompressionMode.Decompress))
-                    using (FileStream salida = File.Create(tmp))
-                    using (SHA256 h = SHA256.Create())
+                    try
                     {
-                        byte[] buf = new byte[64 * 1024]; int n;
-                        while ((n = gz.Read(buf, 0, buf.Length)) > 0) { h.TransformBlock(buf, 0, n, null, 0); salida.Write(buf, 0, n); }
-                        h.TransformFinalBlock(buf, 0, 0);
-                        sha = Hex(h.Hash);
+                        using (FileStream raw_ = File.OpenRead(raw))
+                        using (GZipStream gz = new GZipStream(raw_, CompressionMode.Decompress))
+                        using (FileStream salida = File.Create(tmp))
+                        using (SHA256 h = SHA256.Create())
+                        {
+                            byte[] buf = new byte[64 * 1024]; int n;
+                            while ((n = gz.Read(buf, 0, buf.Length)) > 0) { h.TransformBlock(buf, 0, n, null, 0); salida.Write(buf, 0, n); }
+                            h.TransformFinalBlock(buf, 0, 0);
+                            sha = Hex(h.Hash);
+                        }
                     }
-                    // Both the unpacked temp and the compressed download are deleted on mismatch
-                    // so the retry cannot resume from corrupt data.
+                    catch { File.Delete(tmp); File.Delete(raw); throw; }
+                    // Both the unpacked temp and the compressed download are deleted when they do
+                    // not unpack or on mismatch, so the retry cannot resume from corrupt data.
                     if (sha != f.sha256) { File.Delete(tmp); File.Delete(raw); throw new Exception("la huella no coincide"); }
                     string dest = Local(f.ruta);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));

@@ -62,6 +62,21 @@ namespace SlyLanzador.Tests
         }
 
         [Fact]
+        public void UnComprimidoBajadoQueNoSeDescomprimeSeBajaOtraVez()
+        {
+            string juego = Ayuda.Juego(100000), pub = Ayuda.Temporal(), dest = Ayuda.Temporal();
+            Ayuda.Publica(juego, pub, 1);
+            // lo que quedó de una descarga: el tamaño entero, pero ceros
+            Fichero f = Actualizador.LeeVersion(File.ReadAllText(Path.Combine(pub, "pc", "version.json"))).archivos[1];
+            string raw = Path.Combine(dest, "juego", ".sly_descargas", f.sha256 + ".gz");
+            Directory.CreateDirectory(Path.GetDirectoryName(raw));
+            File.WriteAllBytes(raw, new byte[f.tamgz]);
+
+            Baja(pub, dest);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(juego, "datos", "grande.bin")), File.ReadAllBytes(Path.Combine(dest, "juego", "datos", "grande.bin")));
+        }
+
+        [Fact]
         public void SinServidorEsSinConexionYSale1()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
