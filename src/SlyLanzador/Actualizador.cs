@@ -254,7 +254,9 @@ namespace SlyLanzador
                                 lock (cola) { if (cola.Count == 0 || errores.Count > 0) break; f = cola.Dequeue(); }
                                 try
                                 {
-                                    PonFichero(f, dDesc);
+                                    // Entries with the same content share their temp files,
+                                    // so they take turns.
+                                    lock (string.Intern(f.sha256)) PonFichero(f, dDesc);
                                     FileInfo fi = new FileInfo(Local(f.ruta));
                                     lock (nuevo) nuevo.ficheros[f.ruta] = new Instalado.Marca { tam = f.tam, sha256 = f.sha256, fecha = fi.LastWriteTimeUtc.Ticks };
                                     Interlocked.Increment(ref ficherosHechos);
