@@ -19,6 +19,7 @@ namespace SlyLanzador
             // Computed before any other branch so every path, including the window, can read it;
             // the flag may appear anywhere in the arguments.
             RecienActualizado = Array.IndexOf(args, "--actualizado") >= 0;
+            bool consola = args.Length >= 3 && args[0] == "--consola";
 
             // Uninstall takes priority over every other flag and never falls through to install,
             // console or window mode.
@@ -29,8 +30,7 @@ namespace SlyLanzador
                 return 0;
             }
             // Si ya está instalado, el acceso directo apunta aquí; lanza desde su sitio.
-            if (!Instalador.Instalado(Carpeta) && Array.IndexOf(args, "--instalar") < 0 &&
-                !(args.Length >= 3 && args[0] == "--consola"))
+            if (!Instalador.Instalado(Carpeta) && Array.IndexOf(args, "--instalar") < 0 && !consola)
             {
                 // When this copy is not the installed one but an installation exists in the
                 // default folder, hand off to that executable instead of opening a second launcher
@@ -56,7 +56,7 @@ namespace SlyLanzador
             }
 
             // Modo sin ventana.
-            if (args.Length >= 3 && args[0] == "--consola")
+            if (consola)
             {
                 // Console mode needs at least three arguments, and the first must be exactly
                 // --consola; the second and third are passed as given.
