@@ -66,7 +66,7 @@ namespace SlyLanzador
             // Desinstala checks for this marker to decide whether the whole folder may be removed.
             File.WriteAllText(Path.Combine(destino, Marca),
                 "instalado " + DateTime.Now.ToString("yyyy-MM-dd HH:mm") +
-                " v" + 7);
+                " v" + Actualizador.VersionLanzador);
 
             // menú Inicio
             string lnk = Path.Combine(Environment.GetFolderPath(
@@ -88,7 +88,7 @@ namespace SlyLanzador
                 k.SetValue("DisplayName", Nombre);
                 k.SetValue("DisplayIcon", destinoExe);
                 k.SetValue("Publisher", "Lumen Works");
-                k.SetValue("DisplayVersion", "1.0." + 7);
+                k.SetValue("DisplayVersion", "1.0." + Actualizador.VersionLanzador);
                 k.SetValue("InstallLocation", destino);
                 // The path is quoted because it can contain spaces; Windows runs this string, and
                 // --desinstalar is what leads to Desinstala.

@@ -35,7 +35,7 @@ namespace SlyLanzador
                 // When this copy is not the installed one but an installation exists in the
                 // default folder, hand off to that executable instead of opening a second launcher
                 // here. Console mode is never handed off: it updates the folder it was given.
-                string enInstal = Path.Combine(Instalador.CarpetaPorDefecto, "SlyKingdom.exe");
+                string enInstal = Path.Combine(Instalador.CarpetaPorDefecto, Instalador.Exe);
                 if (File.Exists(enInstal) && Instalador.Instalado(Instalador.CarpetaPorDefecto))
                 {
                     // Cuenta los lanzamientos.

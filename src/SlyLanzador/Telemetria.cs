@@ -103,7 +103,7 @@ namespace SlyLanzador
                     req.ContentType = "application/json";
                     req.Timeout = 4000;
                     req.ReadWriteTimeout = 4000;
-                    req.UserAgent = "SlyKingdomLanzador/" + 7;
+                    req.UserAgent = "SlyKingdomLanzador/" + Actualizador.VersionLanzador;
                     byte[] b = Encoding.UTF8.GetBytes(json);
                     req.ContentLength = b.Length;
                     using (Stream f = req.GetRequestStream())
