@@ -23,7 +23,7 @@ namespace SlyLanzador
         /// JavaScriptSerializer caps input at about 2 MB by default; int.MaxValue lets a
         /// version.json with many files or a long piece list deserialize without throwing.
         /// </summary>
-        private static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 2147483647 };
+        private static readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
         // lo que la ventana pregunta
         public volatile Estado estado = Estado.Mirando;
@@ -60,7 +60,7 @@ namespace SlyLanzador
             this.carpetaJuego = Path.Combine(carpeta, "juego");
             // El servidor no admite el protocolo viejo (SSL3/TLS1.0) y el .NET 4 no lo negocia solo.
             try { ServicePointManager.SecurityProtocol =
-                  SecurityProtocolType.Tls12 | (SecurityProtocolType)(12288 /*Tls13 si existe*/); }
+                  SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             // The default limit of two connections per host would serialize the parallel file and
             // piece downloads.

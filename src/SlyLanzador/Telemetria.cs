@@ -91,9 +91,8 @@ namespace SlyLanzador
             {
                 try
                 {
-                    // 0x3000 | 0x0C00 is the numeric value for TLS 1.3 plus 1.2; where TLS 1.3 is
-                    // unknown, setting it throws and the fallback keeps TLS 1.2 alone.
-                    try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x3000 | 0x0C00); }
+                    // Where TLS 1.3 is unknown, setting it throws and the fallback keeps TLS 1.2 alone.
+                    try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12; }
                     catch
                     {
                         try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
