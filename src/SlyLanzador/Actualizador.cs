@@ -462,7 +462,7 @@ namespace SlyLanzador
             }
             foreach (Thread t in ts) t.Join();
             if (fallo != null) throw new Exception("trozos: " + fallo.Message);
-            log(f.ruta + ": " + pend.Count + " trozos bajados en " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s (" + nh + " a la vez) [R1074]");
+            log(f.ruta + ": " + pend.Count + " trozos bajados en " + (DateTime.UtcNow - t0).TotalSeconds.ToString("0.0") + " s (" + nh + " a la vez)");
         }
 
         void Reconstruye(Fichero f, string dDesc)
