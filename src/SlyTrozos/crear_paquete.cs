@@ -136,7 +136,7 @@ namespace SlyTrozos
         /// </summary>
         public static List<Trozo> Corta(string ruta, Action<Trozo, byte[], int> cada)
         {
-            List<Trozo> opcion = new List<Trozo>();
+            List<Trozo> trozos = new List<Trozo>();
 
             const int CHUNK = 2 * 1024 * 1024;
             byte[] buf = new byte[CHUNK];
@@ -191,7 +191,7 @@ namespace SlyTrozos
                     // The same SHA256 instance is reused; ComputeHash starts fresh on every call,
                     // so each hash covers only its own range.
                     t.sha = Hex(sha.ComputeHash(buf, pos, len));
-                    opcion.Add(t);
+                    trozos.Add(t);
                     if (cada != null)
                     {
                         // The next refill shifts buf, so the callback must copy whatever it needs
@@ -202,7 +202,7 @@ namespace SlyTrozos
                     offset += len;
                 }
             }
-            return opcion;
+            return trozos;
         }
 
         public static string Hex(byte[] b)
