@@ -573,11 +573,11 @@ namespace SlyLanzador
                             h.TransformFinalBlock(buf, 0, 0);
                             sha = Hex(h.Hash);
                         }
+                        if (sha != f.sha256) throw new Exception("la huella no coincide");
                     }
-                    catch { File.Delete(tmp); File.Delete(raw); throw; }
                     // Both the unpacked temp and the compressed download are deleted when they do
                     // not unpack or on mismatch, so the retry cannot resume from corrupt data.
-                    if (sha != f.sha256) { File.Delete(tmp); File.Delete(raw); throw new Exception("la huella no coincide"); }
+                    catch { File.Delete(tmp); File.Delete(raw); throw; }
                     string dest = Local(f.ruta);
                     Directory.CreateDirectory(Path.GetDirectoryName(dest));
                     if (File.Exists(dest)) File.Delete(dest);
